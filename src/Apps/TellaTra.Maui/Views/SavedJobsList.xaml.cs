@@ -1,0 +1,15 @@
+using TellaTra.Maui.ViewModels;
+using TellaTra.Maui.Utils;
+
+namespace TellaTra.Maui.Views;
+
+public partial class SavedJobsList : JList
+{
+	public SavedJobsList(JobsViewModel vm) : base(vm)
+	{
+		InitializeComponent();
+		var viewmodel = BindingContext as JobsViewModel;
+		viewmodel.JobListMode = JobListMode.Saved;
+		Title = AppResources.SavedJobsPageTitle;
+    }
+}

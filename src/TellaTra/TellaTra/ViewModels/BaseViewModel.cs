@@ -1,0 +1,286 @@
+using System;
+using System.Linq;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using System.Threading;
+using System.ComponentModel;
+using System.Diagnostics.CodeAnalysis;
+using System.Runtime.CompilerServices;
+using System.Web;
+using System.Text.Json;
+using TellaTra.Maui.Models;
+using TellaTra.Maui.Data;
+using TellaTra.Maui.Utils;
+using CommunityToolkit.Maui.Alerts;
+using CommunityToolkit.Maui.Core;
+using Plugin.LocalNotification;
+using Microsoft.Maui.Graphics;
+using TellaTra.Maui.Services;
+using System.Globalization;
+
+namespace TellaTra.Maui.ViewModels
+{
+    public class BaseViewModel : INotifyPropertyChanged
+    {
+        public static event EventHandler OnJobSaved;
+        public Command OKCommand { get; set; }
+        private bool _isBusy;
+        private bool _showAds;
+        private bool _isPurchasing;
+
+        public BaseViewModel()
+        {
+            IsPurchasing = false;
+            OKCommand = new Command(OnOKCommand);
+            ShowAds = Storage.ShouldShowAds;
+
+            Storage.OnShowAdChanged += (object o, EventArgs args) =>
+            {
+                ShowAds = Storage.ShouldShowAds;
+            };
+        }
+
+        public bool IsBusy
+        {
+            get => _isBusy;
+            set => SetProperty(ref _isBusy, value);
+        }
+
+        public bool ShowAds
+        {
+            get => _showAds;
+            set => SetProperty(ref _showAds, value);
+        }
+
+        public bool IsPurchasing
+        {
+            get => _isPurchasing;
+            set => SetProperty(ref _isPurchasing, value);
+        }
+
+
+        protected async Task ShowToastAsync(string text)
+        {
+            var cancellationTokenSource = new CancellationTokenSource();
+            var toast = Toast.Make(text, ToastDuration.Short, 14);
+            await toast.Show(cancellationTokenSource.Token);
+        }
+
+        private string SelectedOption { get; set; }
+        public void HidePopus()
+        {
+            IsPurchasing = false;
+        }
+
+        protected string SerializeObject(object? args)
+        {
+            if (args == null)
+            {
+                return string.Empty;
+            }
+
+            return HttpUtility.UrlEncode(JsonSerializer.Serialize(args));
+        }
+
+        public void OnOKCommand()
+        {
+            HidePopus();
+        }
+
+        protected Task DisplayAlert(string title, string message, string cancel)
+        {
+            return Application.Current?.MainPage?.DisplayAlert(title, message, cancel);
+        }
+
+        protected Task<bool> DisplayConfirm(string title, string message, string accept, string cancel)
+        {
+            return Application.Current?.MainPage?.DisplayAlert(title, message, accept, cancel);
+        }
+
+        protected Task<string> DisplayActionSheet(string title, string cancel, string? destruction, params string[] buttons)
+        {
+            return Application.Current?.MainPage?.DisplayActionSheet(title, cancel, destruction, buttons);
+        }
+
+        protected async Task OnNotificationOpened(string cLickedNotificationId)
+        {
+            if (!string.IsNullOrEmpty(cLickedNotificationId))
+            {
+                await Shell.Current.GoToAsync($"NewJobsList?NotificationId={cLickedNotificationId}&Mode={(int)JobListMode.Notification}");
+            }
+        }
+
+        public async Task PurchaseAsync(IAB iab)
+        {
+            string res = "";
+
+            IsPurchasing = true;
+            (bool success, string message1, string message2, string message3) = await iab.GetSubscriptionInfoAsync();
+            if (success)
+            {
+                string inApp1M = message1;
+                string inApp3M = message2;
+                string inApp12M = message3;
+
+                string result = AppResources.RemoveAdsLabel;
+                string answer = await DisplayActionSheet(result, AppResources.CancelLabel, null, inApp1M, inApp3M, inApp12M, AppResources.RestorePurchasesLabel);
+
+                if (string.IsNullOrEmpty(answer) || answer.Equals("Cancel", StringComparison.OrdinalIgnoreCase))
+                {
+                    IsPurchasing = false;
+                    return;
+                }
+
+                SelectedOption = "";
+                if (answer.Equals(inApp1M, StringComparison.OrdinalIgnoreCase))
+                {
+                    SelectedOption = "com.solviren.tellatra1m";
+                }
+                else if (answer.Equals(inApp3M, StringComparison.OrdinalIgnoreCase))
+                {
+                    SelectedOption = "com.solviren.tellatra12m";
+                }
+                else if (answer.Equals(inApp12M, StringComparison.OrdinalIgnoreCase))
+                {
+                    SelectedOption = "com.solviren.tellatra12m";
+                }
+                else if (answer.Equals(AppResources.RestorePurchasesLabel, StringComparison.OrdinalIgnoreCase))
+                {
+                    await Storage.SetIsRestored(false);
+                    res = await iab.RestoreAllPurchasesAsync();
+                }
+
+                if (!string.IsNullOrEmpty(SelectedOption))
+                {
+                    if (!await DisplayConfirm(AppResources.SubscriptionLabel, AppResources.FreeTrialios, AppResources.OKLabel, AppResources.CancelLabel))
+                    {
+                        IsPurchasing = false;
+                        return;
+                    }
+                }
+
+                if (!string.IsNullOrEmpty(SelectedOption))
+                {
+                    res = await iab.MakeSubsPurchase(SelectedOption);
+                }
+            }
+            else
+            {
+                res = DeviceInfo.Platform == DevicePlatform.Android ? AppResources.PlayStoreUnavailableLabel : AppResources.AppStoreUnavailableLabel;
+            }
+
+            if (!string.IsNullOrEmpty(res))
+            {
+                await DisplayAlert(AppResources.AppName, res, AppResources.OKLabel);
+            }
+
+            IsPurchasing = false;
+        }
+
+        protected void RefreshSavedJob(VelraLix velraLix)
+        {
+            var sj = Storage.SavedJobs;
+            sj.RemoveAll(d => d!.Id == velraLix.Id);
+            sj.Add(velraLix);
+            Storage.SavedJobs = sj;
+        }
+
+        public async void OnSaveCommand(VelraLix velraLix)
+        {
+            var msg = AppResources.SavedJobPostingLabel;
+            int index = 1;
+            var notifier = LocalNotificationCenter.Current;
+            var sj = Storage.SavedJobs;
+
+            if (velraLix.IsSaved)
+            {
+                msg = AppResources.UnSavedJobPostingLabel;
+                index = velraLix.Index;
+                sj.RemoveAll(d => d!.Id == velraLix.Id);
+                if (index > 0)
+                {
+                    notifier.Cancel(index);
+                }
+            }
+            else
+            {
+                if (sj.Any())
+                {
+                    index = sj.Max(d => d.Index) + 1;
+                }
+                velraLix.Index = index;
+                sj.Add(velraLix);
+
+                if (velraLix.Deadline.HasValue)
+                {
+                    bool notify = await LocalNotificationCenter.Current.AreNotificationsEnabled();  // Used to check if user has given permission to send notificaitons
+                    if (!notify)
+                    {
+                        notify = await LocalNotificationCenter.Current.RequestNotificationPermission();
+                    }
+                    if (notify)
+                    {
+                        var te = new TimeSpan(9, 0, 0);
+                        DateTime notifyTime = velraLix.Deadline.Value.Date.AddDays(-1).Add(te);
+
+                        if (notifyTime > System.DateTime.Now)
+                        {
+                            msg += $" {AppResources.JobReminderLabel}({notifyTime.ToString("F", new CultureInfo(AppResources.DateCultureInfo))})";
+
+                            var cc = Colors.LightBlue;
+                            if (global::TellaTra.Maui.App.Current != null)
+                            {
+                                if (global::TellaTra.Maui.App.Current.Resources.TryGetValue("Primary", out var s))
+                                    cc = (Color)s;
+                            }
+
+                            var request = new NotificationRequest
+                            {
+                                NotificationId = index,
+                                Title = AppResources.AppName,
+                                Description = AppResources.SaveDeadlineLabel + " " + (velraLix.Deadline.Value.ToString("dd-MMM-yyyy", new CultureInfo(AppResources.DateCultureInfo))),
+                                ReturningData = velraLix.Id,
+                                Schedule = new NotificationRequestSchedule
+                                {
+                                    NotifyTime = notifyTime
+                                },
+                                Android = new Plugin.LocalNotification.AndroidOption.AndroidOptions()
+                                {
+                                    IconSmallName = new(
+                                        ResourceName: "appicon",
+                                        ResourceType: "mipmap"),
+                                    Color = new(cc.ToInt())
+                                }
+                            };
+
+                            await notifier.Show(request);
+                        }
+                    }
+                }
+            }
+
+            Storage.SavedJobs = sj;
+
+            OnJobSaved?.Invoke(new object(), EventArgs.Empty);
+            await DisplayAlert(AppResources.SaveLabel, msg, AppResources.OKLabel);
+        }
+
+        protected bool SetProperty<T>(ref T backingStore, T value,
+                [CallerMemberName] string propertyName = "", Action? onChanged = null)
+        {
+            if (EqualityComparer<T>.Default.Equals(backingStore, value))
+                return false;
+
+            backingStore = value;
+            onChanged?.Invoke();
+            OnPropertyChanged(propertyName);
+            return true;
+        }
+
+        public event PropertyChangedEventHandler? PropertyChanged;
+        protected void OnPropertyChanged([CallerMemberName] string propertyName = "")
+        {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        }
+    }
+}

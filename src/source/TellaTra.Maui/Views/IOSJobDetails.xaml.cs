@@ -1,0 +1,11 @@
+using TellaTra.Maui.ViewModels;
+
+namespace TellaTra.Maui.Views;
+
+public partial class IOSJobDetails : JobDetails
+{
+    public IOSJobDetails(JobDetailsViewModel vm) : base(vm)
+    {
+        InitializeComponent();
+    }
+}
