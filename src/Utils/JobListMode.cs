@@ -9,5 +9,7 @@ public enum JobListMode
     Search = 3,
     Criteria = 4,
     New = 5,
-    Filter = 6
+    Filter = 6,
+    Notification = 7,
+    FilterNew = 8
 }

@@ -93,7 +93,7 @@ public partial class AppShell : Shell
         else if (menuItem.Text == AppResources.NotificationCriteriaPageTitle)
         {
             await Shell.Current.GoToAsync(
-                        $"Filters?&{nameof(ViewModels.Notification.NotificationListViewModel.Mode)}={(int)ListMode.NotificationList}");
+                        $"Filters?&{nameof(FiltersViewModel.Mode)}={(int)Utils.JobListMode.Criteria}");
         }
         else if (menuItem.Text == AppResources.TermsLabel)
         {

@@ -576,6 +576,7 @@ namespace TellaTra.Maui.Data
                 if (res == null)
                     return null;
                 Storage.ShowAds = res.Showads;
+                Storage.CanTranslate = res.CanTranslate;
                 return res;
             }
             catch (Exception)
@@ -632,6 +633,7 @@ namespace TellaTra.Maui.Data
                 if (res == null)
                     return null;
                 Storage.ShowAds = res.Showads;
+                Storage.CanTranslate = res.CanTranslate;
                 return res;
             }
             catch

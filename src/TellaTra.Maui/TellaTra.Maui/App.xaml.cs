@@ -49,7 +49,7 @@ namespace TellaTra.Maui
         {
             if (!string.IsNullOrEmpty(cLickedNotificationId))
             {
-                await Shell.Current.GoToAsync($"{nameof(NewJobsList)}?{nameof(NewJobsList.NotificationId)}={cLickedNotificationId}&{nameof(NewJobsList.Mode)}={(int)NewJobsList._Mode.Notification}");
+                await Shell.Current.GoToAsync($"{nameof(NewJobsList)}?{nameof(ViewModels.JobsViewModel.NotificationId)}={cLickedNotificationId}&{nameof(ViewModels.JobsViewModel.Mode)}={(int)Utils.JobListMode.Notification}");
                 cLickedNotificationId = "";
             }
         }

@@ -107,7 +107,7 @@ namespace TellaTra.Maui.ViewModels
 
         private async void OnFilterCommand()
         {
-            await Shell.Current.GoToAsync($"{"Filters"}?&{nameof(Mode)}={JobListMode.Search}");
+            await Shell.Current.GoToAsync($"{"Filters"}?&{nameof(Mode)}={JobListMode.Filter}");
         }
         private async void OnTranslateCommand()
         {
@@ -210,6 +210,7 @@ namespace TellaTra.Maui.ViewModels
                 {
                     case JobListMode.List:
                     case JobListMode.Search:
+                    case JobListMode.Filter:
                         JobListResult result;
                         bool isSearching = false;
                         if ((_searchParams == null || _searchParams==null))
@@ -237,6 +238,7 @@ namespace TellaTra.Maui.ViewModels
                         tempList = LoadSavedjobs();
                         break;
                     case JobListMode.New:
+                    case JobListMode.Notification:
                         if (string.IsNullOrEmpty(_notificationId))
                         {
                             var result1 = await _azureService.GetLatestAsync(lastId);

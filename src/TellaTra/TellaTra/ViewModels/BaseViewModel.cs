@@ -138,7 +138,7 @@ namespace TellaTra.Maui.ViewModels
                 }
                 else if (answer.Equals(inApp3M, StringComparison.OrdinalIgnoreCase))
                 {
-                    SelectedOption = "com.solviren.tellatra12m";
+                    SelectedOption = "com.solviren.tellatra3m";
                 }
                 else if (answer.Equals(inApp12M, StringComparison.OrdinalIgnoreCase))
                 {

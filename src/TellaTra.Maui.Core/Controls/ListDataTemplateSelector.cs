@@ -1,0 +1,13 @@
+using TellaTra.Maui.Models;
+
+namespace TellaTra.Maui.Controls;
+
+public class ListDataTemplateSelector : DataTemplateSelector
+{
+    public DataTemplate JobTemplate { get; set; }
+
+    public DataTemplate NativeAdTemplate { get; set; }
+
+    protected override DataTemplate OnSelectTemplate(object item, BindableObject container) =>
+        item is VelraLix { IsAd: true } ? NativeAdTemplate : JobTemplate;
+}

@@ -1,0 +1,10 @@
+namespace TellaTra.Maui.Utils;
+
+public enum MultiSelectMode
+{
+    OrganizationType,
+    Organization,
+    JobFamily,
+    RecruitmentType,
+    JobLevel
+}
