@@ -35,8 +35,6 @@ namespace Microsoft.Maui.Controls
 
         public void SetValue(BindableProperty property, object value) => _values[property] = value;
 
-        public object GetValue(BindableProperty property) => _values.GetValueOrDefault(property);
-
         protected virtual void OnPropertyChanged([CallerMemberName] string propertyName = null) =>
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
     }
@@ -91,12 +89,10 @@ namespace Microsoft.Maui.Controls
 
     public class Entry : View
     {
-        public string Text { get; set; }
     }
 
     public class WebView : View
     {
-        public WebViewSource Source { get; set; }
     }
 
     public class SwipeView : View

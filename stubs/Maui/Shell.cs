@@ -100,7 +100,7 @@ namespace Microsoft.Maui.Controls
             var page = (T)Routing.Create(typeof(T));
             _stack.Clear();
             _stack.Add(page);
-            Phone.Print($"Shows {page.Title}");
+            Phone.Print($"Shows {page.Title ?? page.GetType().Name}");
             page.SendAppearing();
             return page;
         }
@@ -130,7 +130,7 @@ namespace Microsoft.Maui.Controls
                 _stack.Add(page);
             }
 
-            Phone.Print($"Shows {page.Title}");
+            Phone.Print($"Shows {page.Title ?? page.GetType().Name}");
             page.SendAppearing();
             return Task.CompletedTask;
         }

@@ -255,8 +255,6 @@ public static class JobServer
     private static Data LoadData()
     {
         var path = Path.Combine(AppContext.BaseDirectory, "jobs.json");
-        if (!File.Exists(path))
-            path = Path.Combine(Path.GetDirectoryName(typeof(JobServer).Assembly.Location) ?? "", "jobs.json");
         var data = JsonSerializer.Deserialize<Data>(File.ReadAllText(path), new JsonSerializerOptions(JsonSerializerDefaults.Web));
         data.Jobs = data.Jobs.OrderByDescending(j => j.Id).ToList();
         return data;
@@ -295,28 +293,8 @@ public static class JobServer
         return set.Count == 0 || set.Contains(id);
     }
 
-    private static HashSet<string> ParseIds(string value)
-    {
-        var set = new HashSet<string>();
-        if (string.IsNullOrWhiteSpace(value))
-            return set;
-        try
-        {
-            using var doc = JsonDocument.Parse(value);
-            if (doc.RootElement.ValueKind == JsonValueKind.Array)
-                foreach (var e in doc.RootElement.EnumerateArray())
-                    set.Add(e.ValueKind == JsonValueKind.String ? e.GetString() : e.GetRawText());
-            else
-                set.Add(doc.RootElement.ValueKind == JsonValueKind.String ? doc.RootElement.GetString() : doc.RootElement.GetRawText());
-        }
-        catch (JsonException)
-        {
-            foreach (var s in value.Trim('[', ']').Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
-                set.Add(s.Trim('"'));
-        }
-        set.Remove("");
-        return set;
-    }
+    private static HashSet<string> ParseIds(string value) =>
+        string.IsNullOrWhiteSpace(value) ? new HashSet<string>() : JsonSerializer.Deserialize<HashSet<string>>(value);
 
     private static JobDto ToDto(Data data, Job job, string locale, bool full)
     {
