@@ -1,7 +1,7 @@
 // Stand-in for the Xamarin Android bindings the app touches: Android.Content.Context,
 // Android.Views.View (long click), Android.Runtime.ResourceIdManager, Java.Lang.Throwable, Google
 // Mobile Ads (AdMob: an ad request "loads" at once and calls the listener; no ad is fetched) and
-// Firebase Crashlytics (records the exception and prints it).
+// Firebase Crashlytics (records the exception by printing it).
 using Maui.StandIns;
 
 namespace Android.Content
@@ -65,13 +65,8 @@ namespace Firebase.Crashlytics
     {
         public static FirebaseCrashlytics Instance { get; } = new();
 
-        public List<Java.Lang.Throwable> Recorded { get; } = new();
-
-        public void RecordException(Java.Lang.Throwable throwable)
-        {
-            Recorded.Add(throwable);
+        public void RecordException(Java.Lang.Throwable throwable) =>
             Phone.Print($"Crashlytics records {throwable.InnerException}");
-        }
     }
 }
 

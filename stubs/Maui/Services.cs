@@ -30,13 +30,11 @@ namespace OneSignalSDK.DotNet
 
         public event NotificationOpenedDelegate NotificationOpened;
 
-        public string ExternalUserId { get; private set; }
-
         public void Initialize(string appId) => Phone.Print("OneSignal started");
 
         public Task<bool> PromptForPushNotificationsWithUserResponse() => Task.FromResult(true);
 
-        public void SetExternalUserId(string externalId) => ExternalUserId = externalId;
+        public void SetExternalUserId(string externalId) => Phone.Print($"OneSignal user {externalId}");
 
         /// <summary>The host: the user opens a push notification.</summary>
         public void RaiseNotificationOpened(NotificationOpenedResult result) => NotificationOpened?.Invoke(result);

@@ -137,7 +137,7 @@ public static class JobServer
         }
 
         object ListResult(string u, IEnumerable<Job> jobs, string lastid, string locale) =>
-            new { canTranslate = true, showads = !HasSubscription(u), content = Page(jobs, lastid).Select(j => ToDto(data, j, locale, false)).ToList() };
+            new { canTranslate = true, showads = !HasSubscription(u), content = PageOf(data, jobs, lastid, locale) };
 
         app.MapGet("/User/GetID", (string id, string offset, string hub) =>
         {
@@ -207,7 +207,7 @@ public static class JobServer
             lock (state.Lock)
                 criteria = UserCriteria(state, userid).ToList();
             return criteria
-                .Select(c => new { c, n = data.Jobs.Count(j => Matches(data, j, c.Value.Title, c.Value.Organization, c.Value.Jobfamily, c.Value.Recruitmenttype, c.Value.Joblevel, c.Value.Dutystation)) })
+                .Select(c => new { c, n = data.Jobs.Count(j => Matches(data, j, c.Value)) })
                 .Where(x => x.n > 0)
                 .Select(x => new { id = x.c.Value.Id, name = x.c.Value.Name, message = $"{x.n} new jobs match {x.c.Value.Name}", sentDate = x.c.SavedUtc })
                 .ToList();
@@ -232,8 +232,7 @@ public static class JobServer
                 if (long.TryParse(n, out var nid) && state.Criteria.TryGetValue(nid, out var sc)) c = sc.Value;
             if (c == null)
                 return new List<JobDto>();
-            var jobs = data.Jobs.Where(j => Matches(data, j, c.Title, c.Organization, c.Jobfamily, c.Recruitmenttype, c.Joblevel, c.Dutystation));
-            return Page(jobs, lastid).Select(j => ToDto(data, j, locale, false)).ToList();
+            return PageOf(data, data.Jobs.Where(j => Matches(data, j, c)), lastid, locale);
         });
 
         app.MapGet("/jobs/GetJob", (string u, string id, string locale) =>
@@ -260,11 +259,15 @@ public static class JobServer
         return data;
     }
 
-    private static IEnumerable<Job> Page(IEnumerable<Job> jobs, string lastid)
+    private static List<JobDto> PageOf(Data data, IEnumerable<Job> jobs, string lastid, string locale)
     {
         var last = long.TryParse(lastid, out var v) ? v : 0;
-        return jobs.Where(j => last <= 0 || j.Id < last).OrderByDescending(j => j.Id).Take(PageSize);
+        return jobs.Where(j => last <= 0 || j.Id < last).OrderByDescending(j => j.Id).Take(PageSize)
+            .Select(j => ToDto(data, j, locale, false)).ToList();
     }
+
+    private static bool Matches(Data data, Job job, Criterion c) =>
+        Matches(data, job, c.Title, c.Organization, c.Jobfamily, c.Recruitmenttype, c.Joblevel, c.Dutystation);
 
     public static bool Matches(Data data, Job job, string title, string orgs, string families, string recruitments, string levels, string dutyStation)
     {
