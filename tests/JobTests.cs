@@ -121,6 +121,9 @@ public class JobTests : AppTest
         var reminder = (await LocalNotificationCenter.Current.GetPendingNotificationList()).Single(r => r.ReturningData == "43");
         Assert.Equal(new DateTime(2027, 2, 4, 9, 0, 0), reminder.Schedule.NotifyTime);
 
+        await Tap(() => Shell.Current.GoToAsync("../"));
+        await Tap(() => list.SelectedItem = list.Items.First(j => j.Id == "43"));
+        vm = ViewModel<JobDetailsViewModel>();
         await Tap(() => vm.SaveCommand.Execute(null));
         Assert.Empty(Storage.SavedJobs);
         Assert.DoesNotContain(await LocalNotificationCenter.Current.GetPendingNotificationList(), r => r.ReturningData == "43");

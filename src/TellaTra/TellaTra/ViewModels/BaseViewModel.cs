@@ -180,6 +180,7 @@ namespace TellaTra.Maui.ViewModels
         protected void RefreshSavedJob(VelraLix velraLix)
         {
             var sj = Storage.SavedJobs;
+            velraLix.Index = sj.First(d => d!.Id == velraLix.Id).Index;
             sj.RemoveAll(d => d!.Id == velraLix.Id);
             sj.Add(velraLix);
             Storage.SavedJobs = sj;
