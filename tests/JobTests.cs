@@ -251,19 +251,22 @@ public class JobTests : AppTest
         var results = ((JobsViewModel)Assert.IsType<SearchResults>(Current).BindingContext).Items;
         Assert.Equal(new[] { "31", "9" }, results.Select(j => j.Id));
         await Tap(() => Shell.Current.GoToAsync("../"));
+        await Menu("NotificationCriteriaPageTitle");
+        await Tap(() => Shell.Current.GoToAsync("../"));
 
-        // Every Filters page made so far listens to the long press of a swipe view: count them first.
+        // A second Filters page was made: the long press asks once, for the page on show.
+        Assert.Same(filters, Current);
+        Printed();
+        Phone.Answers.Enqueue(Text("DeleteLabel"));
+        Phone.Answers.Enqueue(Text("OKLabel"));
         var handler = new SwipeViewHandler();
         handler.SetVirtualView(new SwipeView());
-        await Tap(() => handler.PlatformView.PerformLongClick());
-        var pages = Printed().Count(l => l.StartsWith("Action sheet"));
-        foreach (var answer in Enumerable.Repeat("DeleteLabel", pages).Concat(Enumerable.Repeat("OKLabel", pages)))
-            Phone.Answers.Enqueue(Text(answer));
         await Tap(() =>
         {
             handler.PlatformView.PerformLongClick();
             vm.SelectedItem = filter;
         });
+        Assert.Single(Printed(), l => l.StartsWith("Action sheet"));
         Assert.Empty(vm.FilterList);
         Assert.Empty(Storage.FilterCriteria);
     }
@@ -322,7 +325,7 @@ public class JobTests : AppTest
     }
 
     [Fact]
-    public async Task PushNotification_Opened_ShowsItsNewJobsOnActivation()
+    public async Task PushNotification_Opened_ShowsItsNewJobsOnActivationOrAtOnce()
     {
         await Azure.SetCriteriaAsync(new SearchParams { Name = "Beirut jobs", DutyStation = City("Beirut") }, false);
         var id = (await Azure.GetNotificationsAsync(true)).Single(n => n.Name == "Beirut jobs").ID;
@@ -335,6 +338,11 @@ public class JobTests : AppTest
 
         var jobs = ((JobsViewModel)Assert.IsType<NewJobsList>(Current).BindingContext).Items;
         Assert.Equal(new[] { "44", "37", "8" }, jobs.Select(j => j.Id));
+
+        // Tapped while the app is in the foreground: no activation follows.
+        await ShowTab<JobsList>();
+        await Tap(() => OneSignal.Default.RaiseNotificationOpened(opened));
+        Assert.Equal(new[] { "44", "37", "8" }, ((JobsViewModel)Assert.IsType<NewJobsList>(Current).BindingContext).Items.Select(j => j.Id));
         await Until(() => Storage.Notifications.Single(n => n.ID == id).HasBeenRead);
     }
 

@@ -37,7 +37,7 @@ namespace Microsoft.Maui
 
     public interface IPropertyMapper<out TVirtualView, out THandler> : IPropertyMapper
     {
-        void AppendToMapping(string key, Action<THandler, TVirtualView> method);
+        void Add(string key, Action<THandler, TVirtualView> action);
     }
 
     public class PropertyMapper : IPropertyMapper
@@ -61,15 +61,8 @@ namespace Microsoft.Maui
         {
         }
 
-        public void AppendToMapping(string key, Action<THandler, TVirtualView> method)
-        {
-            Mappings.TryGetValue(key, out var previous);
-            Mappings[key] = (h, v) =>
-            {
-                previous?.Invoke(h, v);
-                method((THandler)h, (TVirtualView)v);
-            };
-        }
+        public void Add(string key, Action<THandler, TVirtualView> action) =>
+            Mappings[key] = (h, v) => action((THandler)h, (TVirtualView)v);
     }
 
     public class CommandMapper

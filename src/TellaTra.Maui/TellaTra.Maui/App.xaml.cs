@@ -86,6 +86,8 @@ namespace TellaTra.Maui
                 {
                     await _azureService.GetNotificationsAsync(true);
                 }
+
+                await OnNotificationOpened();
             }
         }
 

@@ -10,7 +10,7 @@ public partial class Filters : BasePage
     {
         InitializeComponent();
         BindingContext = vm;
-        SwipeViewHandler.Mapper.AppendToMapping("MyCustomization", (handler, view) =>
+        SwipeViewHandler.Mapper.Add("MyCustomization", (handler, view) =>
         {
             ((PlatformView)handler.PlatformView).LongClick += PlatformView_LongClick;
         });
@@ -18,7 +18,7 @@ public partial class Filters : BasePage
 
     void PlatformView_LongClick(object sender, PlatformView.LongClickEventArgs e)
     {
-        ((FiltersViewModel)BindingContext).OnMoreCommand();
+        ((FiltersViewModel)Shell.Current.CurrentPage.BindingContext).OnMoreCommand();
     }
 
     protected override void OnAppearing()
