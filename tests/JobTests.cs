@@ -325,7 +325,7 @@ public class JobTests : AppTest
     }
 
     [Fact]
-    public async Task PushNotification_Opened_ShowsItsNewJobsOnActivationOrAtOnce()
+    public async Task PushNotification_Opened_ShowsItsNewJobsAtOnce()
     {
         await Azure.SetCriteriaAsync(new SearchParams { Name = "Beirut jobs", DutyStation = City("Beirut") }, false);
         var id = (await Azure.GetNotificationsAsync(true)).Single(n => n.Name == "Beirut jobs").ID;
@@ -333,16 +333,14 @@ public class JobTests : AppTest
 
         var opened = new NotificationOpenedResult { notification = new OSNotification() };
         opened.notification.additionalData["id"] = id;
+        // Tapped while the app is in the foreground: its jobs show at once, and a later activation opens nothing more.
         await Tap(() => OneSignal.Default.RaiseNotificationOpened(opened));
+        var page = Assert.IsType<NewJobsList>(Current);
         await Tap(() => ((IWindow)App.Window).Activated());
+        Assert.Same(page, Current);
 
-        var jobs = ((JobsViewModel)Assert.IsType<NewJobsList>(Current).BindingContext).Items;
+        var jobs = ((JobsViewModel)page.BindingContext).Items;
         Assert.Equal(new[] { "44", "37", "8" }, jobs.Select(j => j.Id));
-
-        // Tapped while the app is in the foreground: no activation follows.
-        await ShowTab<JobsList>();
-        await Tap(() => OneSignal.Default.RaiseNotificationOpened(opened));
-        Assert.Equal(new[] { "44", "37", "8" }, ((JobsViewModel)Assert.IsType<NewJobsList>(Current).BindingContext).Items.Select(j => j.Id));
         await Until(() => Storage.Notifications.Single(n => n.ID == id).HasBeenRead);
     }
 
