@@ -68,7 +68,7 @@ public class JobTests : AppTest
         var vm = (JobDetailsViewModel)page.BindingContext;
 
         var html = Assert.IsType<HtmlWebViewSource>(vm.HtmlSource).Html;
-        Assert.Contains("Consultant, Education in Emergencies", vm.VelraLix.Title);
+        Assert.Contains("Consultant, Education in Emergencies", vm.CurrentJob.Title);
         Assert.Contains("<ul>", html);
         Assert.True(vm.ShowWebView);
 
@@ -110,7 +110,7 @@ public class JobTests : AppTest
     [Fact]
     public async Task SaveJob_SetsAReminderTheDayBeforeTheDeadline_UnsaveCancelsIt_ShareShares()
     {
-        Storage.SavedJobs = new List<VelraLix>();
+        Storage.SavedJobs = new List<Job>();
         var list = (JobsViewModel)(await ShowTab<JobsList>()).BindingContext;
         await Tap(() => list.SelectedItem = list.Items.First(j => j.Id == "43"));
         var vm = ViewModel<JobDetailsViewModel>();
@@ -136,7 +136,7 @@ public class JobTests : AppTest
     public async Task SavedJobs_AreSortedAsTheSortDialogSays()
     {
         Storage.SortCriteria = new SortParams();
-        Storage.SavedJobs = new List<VelraLix>
+        Storage.SavedJobs = new List<Job>
         {
             new() { Id = "1", Organization = "B", Deadline = new DateTime(2027, 3, 1), Index = 1 },
             new() { Id = "2", Organization = "C", Deadline = new DateTime(2027, 1, 1), Index = 2 },
@@ -155,7 +155,7 @@ public class JobTests : AppTest
 
         Assert.Equal(new[] { "2", "1", "3" }, vm.Items.Select(j => j.Id));
         Assert.Equal(SortOrder.Descending, Storage.SortCriteria.Order);
-        Storage.SavedJobs = new List<VelraLix>();
+        Storage.SavedJobs = new List<Job>();
     }
 
     [Fact]

@@ -9,5 +9,5 @@ public class ListDataTemplateSelector : DataTemplateSelector
     public DataTemplate NativeAdTemplate { get; set; }
 
     protected override DataTemplate OnSelectTemplate(object item, BindableObject container) =>
-        item is VelraLix { IsAd: true } ? NativeAdTemplate : JobTemplate;
+        item is Job { IsAd: true } ? NativeAdTemplate : JobTemplate;
 }

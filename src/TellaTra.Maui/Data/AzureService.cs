@@ -644,7 +644,7 @@ namespace TellaTra.Maui.Data
             }
         }
 
-        public async Task<List<VelraLix>> GetNewJobsAsync(long lastid, string notificationid)
+        public async Task<List<Job>> GetNewJobsAsync(long lastid, string notificationid)
         {
             try
             {
@@ -654,7 +654,7 @@ namespace TellaTra.Maui.Data
                     {"n", notificationid},
                     {"locale", Locale}
                 };
-                var t = _client.GetDataAsync<List<VelraLix>>("jobs/GetNotifications", dic);
+                var t = _client.GetDataAsync<List<Job>>("jobs/GetNotifications", dic);
 
                 await Task.WhenAny(t, Task.Delay(Timeout));
                 return t.IsCompleted ? t.Result : null;

@@ -100,7 +100,7 @@ public static class Storage
     /// <summary>The saved search filters.</summary>
     public static List<SearchParams> FilterCriteria { get => Get<List<SearchParams>>(nameof(FilterCriteria)); set => Set(nameof(FilterCriteria), value); }
 
-    public static List<VelraLix> SavedJobs { get => Get(nameof(SavedJobs), () => new List<VelraLix>()); set => Set(nameof(SavedJobs), value); }
+    public static List<Job> SavedJobs { get => Get(nameof(SavedJobs), () => new List<Job>()); set => Set(nameof(SavedJobs), value); }
 
     public static SortParams SortCriteria { get => Get(nameof(SortCriteria), () => new SortParams()); set => Set(nameof(SortCriteria), value); }
 

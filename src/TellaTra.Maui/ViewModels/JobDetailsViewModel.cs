@@ -37,7 +37,7 @@ public class JobDetailsViewModel : BaseViewModel
 
     private async void Action() { await LoadJobDetails(); }
 
-    private bool CanTranslate() { return _velraLix?.IsTranslated == false; }
+    private bool CanTranslate() { return _currentJob?.IsTranslated == false; }
 
     private ImageSource _translateIcon;
 
@@ -47,7 +47,7 @@ public class JobDetailsViewModel : BaseViewModel
         set => SetProperty(ref _translateIcon, value);
     }
 
-    public string Job { set => VelraLix = CustomJsonSerializer.Deserialize<VelraLix>(Uri.UnescapeDataString(value)); }
+    public string Job { set => CurrentJob = CustomJsonSerializer.Deserialize<Job>(Uri.UnescapeDataString(value)); }
 
     private bool CanExecuteAndroidCommands()
     {
@@ -64,12 +64,12 @@ public class JobDetailsViewModel : BaseViewModel
         return CanExecuteCommands() && ShowWebView;
     }
 
-    private VelraLix _velraLix;
+    private Job _currentJob;
 
-    public VelraLix VelraLix
+    public Job CurrentJob
     {
-        get => _velraLix;
-        set => SetProperty(ref _velraLix, value);
+        get => _currentJob;
+        set => SetProperty(ref _currentJob, value);
     }
 
     private string _saveText;
@@ -147,42 +147,42 @@ public class JobDetailsViewModel : BaseViewModel
             var savedList = Storage.SavedJobs;
             var refresh = false;
             var contained =
-                savedList.Any(d => d.Id == VelraLix.Id);
-            if (contained && !string.IsNullOrEmpty(_velraLix.JobLink))
-                _velraLix = savedList.FirstOrDefault(d => d.Id == VelraLix.Id);
+                savedList.Any(d => d.Id == CurrentJob.Id);
+            if (contained && !string.IsNullOrEmpty(_currentJob.JobLink))
+                _currentJob = savedList.FirstOrDefault(d => d.Id == CurrentJob.Id);
             else
             {
                 refresh = contained;
-                var remote = (await _azureService.GetJobAsync(_velraLix.Id, false)).Job;
-                _velraLix.Title = remote.Title;
-                _velraLix.JobLink = remote.JobLink;
-                _velraLix.Target = remote.Target;
-                _velraLix.Source = remote.Source;
-                _velraLix.Showheader = remote.Showheader;
-                _velraLix.Summary = remote.Summary;
-                _velraLix.IsTranslated = remote.IsTranslated;
+                var remote = (await _azureService.GetJobAsync(_currentJob.Id, false)).Job;
+                _currentJob.Title = remote.Title;
+                _currentJob.JobLink = remote.JobLink;
+                _currentJob.Target = remote.Target;
+                _currentJob.Source = remote.Source;
+                _currentJob.Showheader = remote.Showheader;
+                _currentJob.Summary = remote.Summary;
+                _currentJob.IsTranslated = remote.IsTranslated;
             }
 
             SetSavedText();
-            var org = _velraLix.Source.Equals("1", StringComparison.OrdinalIgnoreCase)
+            var org = _currentJob.Source.Equals("1", StringComparison.OrdinalIgnoreCase)
                 ? AppResources.UNAcronym
-                : _velraLix.Organization;
+                : _currentJob.Organization;
             if (AppResources.DateCultureInfo != "fr") org = "";
-            if (_velraLix.HasSummary)
+            if (_currentJob.HasSummary)
             {
                 LoadHtmlSource();
             }
             else
             {
-                var label = (_velraLix.Target.Equals("1", StringComparison.OrdinalIgnoreCase)
+                var label = (_currentJob.Target.Equals("1", StringComparison.OrdinalIgnoreCase)
                     ? AppResources.DownloadJobDetailsLabel
                     : AppResources.ViewjobDetailsLabel) + org;
                 ButtonText = label;
             }
 
             ApplyText = AppResources.ApplyLabel + org;
-            if (refresh) RefreshSavedJob(_velraLix);
-            VelraLix = _velraLix;
+            if (refresh) RefreshSavedJob(_currentJob);
+            CurrentJob = _currentJob;
             SetIsBusy(false);
             if (!Storage.HasReviewed) Storage.ActionCount++;
 
@@ -204,9 +204,9 @@ public class JobDetailsViewModel : BaseViewModel
 
     private void ProcessIcons()
     {
-        Showheader = !_velraLix.HasSummary;
+        Showheader = !_currentJob.HasSummary;
         ShowWebView = !Showheader;
-        if (Storage.CanTranslate && ShowWebView && !_velraLix.IsTranslated)
+        if (Storage.CanTranslate && ShowWebView && !_currentJob.IsTranslated)
         {
             TranslateIcon = Storage.TranslateByGoogle == false
                 ? new FontImageSource
@@ -223,7 +223,7 @@ public class JobDetailsViewModel : BaseViewModel
                 };
         }
 
-        DownloadIcon = _velraLix.IsSaved == false
+        DownloadIcon = _currentJob.IsSaved == false
             ? new FontImageSource
             {
                 Glyph =
@@ -250,7 +250,7 @@ public class JobDetailsViewModel : BaseViewModel
     private void LoadHtmlSource()
     {
         var sb = new StringBuilder();
-        if (_velraLix.HasSummary)
+        if (_currentJob.HasSummary)
         {
             var font = "";
             if (DeviceInfo.Platform == DevicePlatform.iOS)
@@ -261,7 +261,7 @@ public class JobDetailsViewModel : BaseViewModel
             var link = "";
             var color = "";
             var textColorStyle = "";
-            var summary = _velraLix.Summary;
+            var summary = _currentJob.Summary;
             var isDarkTheme = Application.Current?.RequestedTheme == AppTheme.Dark;
             if (isDarkTheme)
             {
@@ -285,7 +285,7 @@ public class JobDetailsViewModel : BaseViewModel
             }
 
             var isRTL = AppResources.DateCultureInfo.Equals("ar-AE");
-            if (Storage.TranslateByGoogle && !_velraLix.IsTranslated)
+            if (Storage.TranslateByGoogle && !_currentJob.IsTranslated)
             {
                 var lang = AppResources.DateCultureInfo;
                 switch (lang)
@@ -307,7 +307,7 @@ public class JobDetailsViewModel : BaseViewModel
                     }
                 }
 
-                var query = $"id={_velraLix.Id}&isDark={isDarkTheme}&tc={StripAndEncode(textColorStyle)}&t={StripAndEncode(color)}" +
+                var query = $"id={_currentJob.Id}&isDark={isDarkTheme}&tc={StripAndEncode(textColorStyle)}&t={StripAndEncode(color)}" +
                             $"&l={StripAndEncode(link)}&isRtl={isRTL}&loc={lang}";
                 HtmlSource = new UrlWebViewSource
                 {
@@ -337,23 +337,23 @@ public class JobDetailsViewModel : BaseViewModel
             if (isRTL) sb.Append("<div dir='rtl'>");
 
             sb.AppendFormat("<span  style=\"" + color + "\" ><strong>{0}</strong></span><br />",
-                _velraLix.FormattedOrg);
-            if (_velraLix.Showheader)
+                _currentJob.FormattedOrg);
+            if (_currentJob.Showheader)
             {
                 sb.AppendFormat(
-                    "<span><strong>{0}</strong></span><br />", _velraLix.Title);
-                if (!string.IsNullOrEmpty(_velraLix.Level))
+                    "<span><strong>{0}</strong></span><br />", _currentJob.Title);
+                if (!string.IsNullOrEmpty(_currentJob.Level))
                     sb.AppendFormat(
                         "<span >{0}</span><br />",
-                        _velraLix.LocalizedLevel);
-                if (!string.IsNullOrEmpty(_velraLix.Dutystation))
+                        _currentJob.LocalizedLevel);
+                if (!string.IsNullOrEmpty(_currentJob.Dutystation))
                     sb.AppendFormat(
                         "<span >{0}</span><br />",
-                        _velraLix.LocalizedDutyStation);
-                if (_velraLix.Deadline != null)
+                        _currentJob.LocalizedDutyStation);
+                if (_currentJob.Deadline != null)
                     sb.AppendFormat(
                         "<span >{0}</span><br />",
-                        _velraLix.LocalizedDeadline);
+                        _currentJob.LocalizedDeadline);
             }
 
 
@@ -393,7 +393,7 @@ public class JobDetailsViewModel : BaseViewModel
 
     private async void OnMoreCommand()
     {
-        if (string.IsNullOrEmpty(VelraLix.JobLink)) return;
+        if (string.IsNullOrEmpty(CurrentJob.JobLink)) return;
         if (DeviceInfo.Platform == DevicePlatform.Android)
         {
             OnOpenLinkCommand();
@@ -401,7 +401,7 @@ public class JobDetailsViewModel : BaseViewModel
         else if (DeviceInfo.Platform == DevicePlatform.iOS)
         {
             var contained =
-                Storage.SavedJobs.Any(d => d.Id == VelraLix.Id);
+                Storage.SavedJobs.Any(d => d.Id == CurrentJob.Id);
             var saveText =
                 contained ? AppResources.RemoveSavedJobsLabel : AppResources.SaveLabel;
             var result = await DisplayActionSheet(AppResources.MoreLabel, AppResources.CancelLabel,
@@ -424,8 +424,8 @@ public class JobDetailsViewModel : BaseViewModel
 
     private async void OnOpenLinkCommand()
     {
-        if (!string.IsNullOrEmpty(VelraLix?.JobLink))
-            await Browser.OpenAsync(VelraLix.JobLink, BrowserLaunchMode.SystemPreferred);
+        if (!string.IsNullOrEmpty(CurrentJob?.JobLink))
+            await Browser.OpenAsync(CurrentJob.JobLink, BrowserLaunchMode.SystemPreferred);
     }
 
     private async Task ShareJob()
@@ -434,17 +434,17 @@ public class JobDetailsViewModel : BaseViewModel
         {
             Title = AppResources.ShareLabel,
             Subject = AppResources.InterestingJobLabel,
-            Text = AppResources.InterestingJobLabel2 + "\n" + VelraLix.Title +
+            Text = AppResources.InterestingJobLabel2 + "\n" + CurrentJob.Title +
                    ".\n" +
-                   VelraLix.Organization + ".\n",
-            Uri = VelraLix.JobLink
+                   CurrentJob.Organization + ".\n",
+            Uri = CurrentJob.JobLink
         };
         await Share.RequestAsync(request);
     }
 
     private void OnSaveCommand()
     {
-        OnSaveCommand(VelraLix);
+        OnSaveCommand(CurrentJob);
         SetSavedText();
         ProcessIcons();
     }
@@ -459,7 +459,7 @@ public class JobDetailsViewModel : BaseViewModel
 
     private void SetSavedText()
     {
-        var containsSavedItem = _velraLix.IsSaved;
+        var containsSavedItem = _currentJob.IsSaved;
         SaveText = DeviceInfo.Platform == DevicePlatform.Android
             ? containsSavedItem
                 ? AppResources.RemoveSavedJobsLabel

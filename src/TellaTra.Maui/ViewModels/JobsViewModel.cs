@@ -16,7 +16,7 @@ namespace TellaTra.Maui.ViewModels
          readonly AzureService _azureService;
         readonly IDeviceManager _deviceManager;
 
-        VelraLix _selectedItem;
+        Job _selectedItem;
         bool _isRefreshing;
         bool _isLoadingMore;
         bool _showSortDialog;
@@ -43,11 +43,11 @@ namespace TellaTra.Maui.ViewModels
             IsBusy = false;
             IsLoadingMore = false;
 
-            Items = new ObservableCollectionFast<VelraLix>();
+            Items = new ObservableCollectionFast<Job>();
             LoadItemsCommand = new Command(Action);
             LoadMoreItemsCommand = new Command(OnLoadMoreCommand, CanLoadMore);
 
-            ItemTapped = new Command<VelraLix>(OnItemSelected);
+            ItemTapped = new Command<Job>(OnItemSelected);
             FilterCommand = new Command(OnFilterCommand);
             TranslateCommand = new Command(OnTranslateCommand, CanTranslate);
             OnJobSaved += JobsViewModel_OnJobSaved;
@@ -65,10 +65,10 @@ namespace TellaTra.Maui.ViewModels
         }
         #endregion
         #region properties and commands
-        public ObservableCollectionFast<VelraLix> Items { get; }
+        public ObservableCollectionFast<Job> Items { get; }
         public Command LoadItemsCommand { get; }
         public Command LoadMoreItemsCommand { get; }
-        public Command<VelraLix> ItemTapped { get; }
+        public Command<Job> ItemTapped { get; }
 
         public Command SortCommand { get; set; }
         public Command SortCloseCommand { get; set; }
@@ -205,7 +205,7 @@ namespace TellaTra.Maui.ViewModels
                 }
                 Reset = IsRefreshing;
 
-                var tempList = new List<VelraLix>();
+                var tempList = new List<Job>();
                 switch (JobListMode)
                 {
                     case JobListMode.List:
@@ -263,10 +263,10 @@ namespace TellaTra.Maui.ViewModels
                     LoadMoreItemsCommand.ChangeCanExecute();
 
                 if (tempList.Count >= 9)
-                    tempList.Insert(8, new VelraLix() { IsAd = true });
+                    tempList.Insert(8, new Job() { IsAd = true });
 
                 if (tempList.Count >= 19)
-                    tempList.Insert(18, new VelraLix() { IsAd = true });
+                    tempList.Insert(18, new Job() { IsAd = true });
 
                 if (Reset)
                     Items.Reset(tempList);
@@ -358,7 +358,7 @@ namespace TellaTra.Maui.ViewModels
         #endregion
         #region loaditems for saved and ordered jobs
 
-        public VelraLix SelectedItem
+        public Job SelectedItem
         {
             get => _selectedItem;
             set
@@ -368,7 +368,7 @@ namespace TellaTra.Maui.ViewModels
             }
         }
 
-        async void OnItemSelected(VelraLix job)
+        async void OnItemSelected(Job job)
         {
             SelectedItem = null;
             if (job == null || ShowSortDialog)
@@ -378,9 +378,9 @@ namespace TellaTra.Maui.ViewModels
             await Shell.Current.GoToAsync($"{pageName}?{"Job"}={SerializeObject(job)}");
         }
 
-        List<VelraLix> LoadSavedjobs()
+        List<Job> LoadSavedjobs()
         {
-            List<VelraLix> tempList;
+            List<Job> tempList;
 
             if (Storage.SortCriteria.Order == SortOrder.Ascending)
                 switch (Storage.SortCriteria.Item)

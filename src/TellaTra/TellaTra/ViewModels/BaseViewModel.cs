@@ -177,27 +177,27 @@ namespace TellaTra.Maui.ViewModels
             IsPurchasing = false;
         }
 
-        protected void RefreshSavedJob(VelraLix velraLix)
+        protected void RefreshSavedJob(Job job)
         {
             var sj = Storage.SavedJobs;
-            velraLix.Index = sj.First(d => d!.Id == velraLix.Id).Index;
-            sj.RemoveAll(d => d!.Id == velraLix.Id);
-            sj.Add(velraLix);
+            job.Index = sj.First(d => d!.Id == job.Id).Index;
+            sj.RemoveAll(d => d!.Id == job.Id);
+            sj.Add(job);
             Storage.SavedJobs = sj;
         }
 
-        public async void OnSaveCommand(VelraLix velraLix)
+        public async void OnSaveCommand(Job job)
         {
             var msg = AppResources.SavedJobPostingLabel;
             int index = 1;
             var notifier = LocalNotificationCenter.Current;
             var sj = Storage.SavedJobs;
 
-            if (velraLix.IsSaved)
+            if (job.IsSaved)
             {
                 msg = AppResources.UnSavedJobPostingLabel;
-                index = velraLix.Index;
-                sj.RemoveAll(d => d!.Id == velraLix.Id);
+                index = job.Index;
+                sj.RemoveAll(d => d!.Id == job.Id);
                 if (index > 0)
                 {
                     notifier.Cancel(index);
@@ -209,10 +209,10 @@ namespace TellaTra.Maui.ViewModels
                 {
                     index = sj.Max(d => d.Index) + 1;
                 }
-                velraLix.Index = index;
-                sj.Add(velraLix);
+                job.Index = index;
+                sj.Add(job);
 
-                if (velraLix.Deadline.HasValue)
+                if (job.Deadline.HasValue)
                 {
                     bool notify = await LocalNotificationCenter.Current.AreNotificationsEnabled();  // Used to check if user has given permission to send notificaitons
                     if (!notify)
@@ -222,7 +222,7 @@ namespace TellaTra.Maui.ViewModels
                     if (notify)
                     {
                         var te = new TimeSpan(9, 0, 0);
-                        DateTime notifyTime = velraLix.Deadline.Value.Date.AddDays(-1).Add(te);
+                        DateTime notifyTime = job.Deadline.Value.Date.AddDays(-1).Add(te);
 
                         if (notifyTime > System.DateTime.Now)
                         {
@@ -239,8 +239,8 @@ namespace TellaTra.Maui.ViewModels
                             {
                                 NotificationId = index,
                                 Title = AppResources.AppName,
-                                Description = AppResources.SaveDeadlineLabel + " " + (velraLix.Deadline.Value.ToString("dd-MMM-yyyy", new CultureInfo(AppResources.DateCultureInfo))),
-                                ReturningData = velraLix.Id,
+                                Description = AppResources.SaveDeadlineLabel + " " + (job.Deadline.Value.ToString("dd-MMM-yyyy", new CultureInfo(AppResources.DateCultureInfo))),
+                                ReturningData = job.Id,
                                 Schedule = new NotificationRequestSchedule
                                 {
                                     NotifyTime = notifyTime

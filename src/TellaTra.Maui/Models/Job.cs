@@ -10,7 +10,7 @@ using TellaTra.Maui.Data;
 
 namespace TellaTra.Maui.Models
 {
-    public class VelraLix : INotifyPropertyChanged
+    public class Job : INotifyPropertyChanged
     {
         
         [JsonPropertyName("id")]
@@ -209,7 +209,7 @@ namespace TellaTra.Maui.Models
         public bool Showads { get; set; }
         
         [JsonPropertyName("Content")] 
-        public List<VelraLix> Jobs { get; set; }
+        public List<Job> Jobs { get; set; }
     }
     
     public class JobResult
@@ -217,6 +217,6 @@ namespace TellaTra.Maui.Models
         public bool Showads { get; set; }
         
         [JsonPropertyName("Content")]
-        public VelraLix Job { get; set; }
+        public Job Job { get; set; }
     }
 }
