@@ -118,7 +118,6 @@ public class AdmobBannerHandler : ViewHandler<AdmobBanner, AdView>
                     VirtualView.IsAdLoaded = false;
                     adView = null;
                     VirtualView.IsVisible = false;
-                    _ = p0.Code;
                 }
             };
             AdSize adSize = GetAdSize();

@@ -115,7 +115,7 @@ public partial class AppShell : Shell
         }
         else if (menuItem.Text == AppResources.RemoveAdsLabel)
         {
-            await ((ViewModels.BaseViewModel)((Shell)Shell.Current).CurrentPage.BindingContext).PurchaseAsync(_iab);
+            await ((ViewModels.BaseViewModel)Shell.Current.CurrentPage.BindingContext).PurchaseAsync(_iab);
         }
 
         else if (menuItem.Text == AppResources.ManageSubs)

@@ -32,7 +32,7 @@ namespace TellaTra.Maui.Data
             set => _locale = value;
         }
 
-        public async Task UpdateServerDetailsAsync(int x = 0)
+        public async Task UpdateServerDetailsAsync(int attempt = 0)
         {
             try
             {
@@ -64,7 +64,7 @@ namespace TellaTra.Maui.Data
                 {
                     // It seems the user is not available in the server, retry everything
                     await Storage.SetServerId("");
-                    if(x == 0)
+                    if(attempt == 0)
                         await UpdateServerDetailsAsync(1);
                 }
                 
@@ -175,8 +175,6 @@ namespace TellaTra.Maui.Data
                 if (String.IsNullOrEmpty(serverId))
                     return false;
 
-                var broken = purchase.PurchaseToken;
-
                 var nfo = new InAppPurchase()
                 {
                     UserID = Convert.ToInt64(serverId),
@@ -184,7 +182,7 @@ namespace TellaTra.Maui.Data
                     TransactionDateUtc = purchase.TransactionDateUtc,
                     ExpiryDateUtc = purchase.TransactionDateUtc,
                     ProductId = purchase.ProductId,
-                    PurchaseToken = broken ?? "NULL",
+                    PurchaseToken = purchase.PurchaseToken ?? "NULL",
                     Payload = DeviceInfo.Platform.ToString(),
                     UniqueVendorIdentifier = await GetOrCreateApplicationId()
                 };
@@ -727,19 +725,6 @@ namespace TellaTra.Maui.Data
 
             try
             {
-                var dic = new Dictionary<string, string>
-                {
-                    { "u", serverId},
-                    { "t", title},
-                    { "o", organization},
-                    { "f", family},
-                    { "r", recruitmentType},
-                    { "l", level},
-                    { "ds", dutystation},
-                    { "delete", delete.ToString() }
-                };
-                dic.Add("id", criteriaParams.ID.ToString());
-                dic.Add("name", criteriaParams.Name);
                 var newitem = new UserCriterion() { userid = Convert.ToInt64(serverId), Title = title, Organization = organization, Jobfamily = family, RecruitmentType = recruitmentType, Joblevel = level, Dutystation = dutystation, delete = delete, Id = criteriaParams.ID, Name = criteriaParams.Name };
                 var res =
                     await _client.PostItemAsync<UserCriterion>("User/SetCriteria", newitem);

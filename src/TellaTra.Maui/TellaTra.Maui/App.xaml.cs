@@ -13,7 +13,7 @@ namespace TellaTra.Maui
         private readonly IAB _iab;
         private readonly IDeviceManager _deviceManager;
 
-        string cLickedNotificationId = "";
+        string _clickedNotificationId = "";
 
         public App(AzureService azureService, IAB iab, IDeviceManager deviceManager)
         {
@@ -47,10 +47,10 @@ namespace TellaTra.Maui
 
         async Task OnNotificationOpened()
         {
-            if (!string.IsNullOrEmpty(cLickedNotificationId))
+            if (!string.IsNullOrEmpty(_clickedNotificationId))
             {
-                await Shell.Current.GoToAsync($"{nameof(NewJobsList)}?{nameof(ViewModels.JobsViewModel.NotificationId)}={cLickedNotificationId}&{nameof(ViewModels.JobsViewModel.Mode)}={(int)Utils.JobListMode.Notification}");
-                cLickedNotificationId = "";
+                await Shell.Current.GoToAsync($"{nameof(NewJobsList)}?{nameof(ViewModels.JobsViewModel.NotificationId)}={_clickedNotificationId}&{nameof(ViewModels.JobsViewModel.Mode)}={(int)Utils.JobListMode.Notification}");
+                _clickedNotificationId = "";
             }
         }
 
@@ -79,9 +79,9 @@ namespace TellaTra.Maui
         {
             if (result?.notification?.additionalData?.TryGetValue("id", out var id) ?? false)
             {
-                cLickedNotificationId = id.ToString();
+                _clickedNotificationId = id.ToString();
 
-                var notification = (await _azureService.GetNotificationsAsync()).FirstOrDefault(d => d.ID == Convert.ToInt64(cLickedNotificationId));
+                var notification = (await _azureService.GetNotificationsAsync()).FirstOrDefault(d => d.ID == Convert.ToInt64(_clickedNotificationId));
                 if (notification == null)
                 {
                     await _azureService.GetNotificationsAsync(true);

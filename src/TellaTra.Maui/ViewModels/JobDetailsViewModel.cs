@@ -32,10 +32,10 @@ public class JobDetailsViewModel : BaseViewModel
         ShareCommand = new Command(OnShareCommand, CanExecuteAndroidCommands);
         TranslateCommand = new Command(OnTranslateCommand, CanTranslate);
         if (Application.Current != null) Application.Current.RequestedThemeChanged += (s, a) =>
-             MainThread.BeginInvokeOnMainThread(Action);
+             MainThread.BeginInvokeOnMainThread(OnRequestedThemeChanged);
     }
 
-    private async void Action() { await LoadJobDetails(); }
+    private async void OnRequestedThemeChanged() { await LoadJobDetails(); }
 
     private bool CanTranslate() { return _currentJob?.IsTranslated == false; }
 
@@ -268,7 +268,7 @@ public class JobDetailsViewModel : BaseViewModel
                 if (DeviceInfo.Platform == DevicePlatform.Android && Application.Current != null &&
                     Application.Current.Resources.TryGetValue("DarkAccent",
                         out var darkColor))
-                    color = "color:" + ((Color)darkColor).ToHex().ToString() + ";";
+                    color = "color:" + ((Color)darkColor).ToHex() + ";";
                 if (DeviceInfo.Platform == DevicePlatform.Android)
                 {
                     textColorStyle = "color:#FFFFFF;";
@@ -281,7 +281,7 @@ public class JobDetailsViewModel : BaseViewModel
             else
             {
                 if (Application.Current != null && Application.Current.Resources.TryGetValue("Primary", out var c))
-                    color = "color:" + ((Color)c).ToHex().ToString() + ";";
+                    color = "color:" + ((Color)c).ToHex() + ";";
             }
 
             var isRTL = AppResources.DateCultureInfo.Equals("ar-AE");

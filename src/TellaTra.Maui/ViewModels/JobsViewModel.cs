@@ -22,7 +22,7 @@ namespace TellaTra.Maui.ViewModels
         bool _showSortDialog;
         bool _canLoadMore;
 
-        JobListMode _jobListmode;
+        JobListMode _jobListMode;
         ImageSource _translateIcon;
         string _notificationId;
         SearchParams _searchParams;
@@ -44,7 +44,7 @@ namespace TellaTra.Maui.ViewModels
             IsLoadingMore = false;
 
             Items = new ObservableCollectionFast<Job>();
-            LoadItemsCommand = new Command(Action);
+            LoadItemsCommand = new Command(OnLoadItemsCommand);
             LoadMoreItemsCommand = new Command(OnLoadMoreCommand, CanLoadMore);
 
             ItemTapped = new Command<Job>(OnItemSelected);
@@ -59,7 +59,7 @@ namespace TellaTra.Maui.ViewModels
         #endregion
 
         #region methods
-        private async void Action()
+        private async void OnLoadItemsCommand()
         {
             await LoadItems();
         }
@@ -107,7 +107,7 @@ namespace TellaTra.Maui.ViewModels
 
         private async void OnFilterCommand()
         {
-            await Shell.Current.GoToAsync($"{"Filters"}?&{nameof(Mode)}={JobListMode.Filter}");
+            await Shell.Current.GoToAsync($"Filters?&{nameof(Mode)}={JobListMode.Filter}");
         }
         private async void OnTranslateCommand()
         {
@@ -147,16 +147,16 @@ namespace TellaTra.Maui.ViewModels
         }
         public JobListMode JobListMode
         {
-            get => _jobListmode;
+            get => _jobListMode;
             set
             {
-                _jobListmode = value;
+                _jobListMode = value;
                 SetPullLabel();
             }
         }
         private void SetPullLabel()
         {
-            PullLabel = _jobListmode == JobListMode.Saved ? "" : AppResources.PullLabel;
+            PullLabel = _jobListMode == JobListMode.Saved ? "" : AppResources.PullLabel;
         }
         #endregion
         #region translate command
@@ -182,7 +182,7 @@ namespace TellaTra.Maui.ViewModels
         }
         #endregion
         #region load jobs
-        private async System.Threading.Tasks.Task LoadItems()
+        private async Task LoadItems()
         {
             try
             {
@@ -213,7 +213,7 @@ namespace TellaTra.Maui.ViewModels
                     case JobListMode.Filter:
                         JobListResult result;
                         bool isSearching = false;
-                        if ((_searchParams == null || _searchParams==null))
+                        if (_searchParams == null)
                         {
                             result = await _azureService.GetLatestAsync(lastId);
                         }
@@ -241,8 +241,8 @@ namespace TellaTra.Maui.ViewModels
                     case JobListMode.Notification:
                         if (string.IsNullOrEmpty(_notificationId))
                         {
-                            var result1 = await _azureService.GetLatestAsync(lastId);
-                            tempList = result1.Jobs;
+                            var latest = await _azureService.GetLatestAsync(lastId);
+                            tempList = latest.Jobs;
                                 
                         }
                         else
@@ -250,8 +250,8 @@ namespace TellaTra.Maui.ViewModels
                             tempList = await _azureService.GetNewJobsAsync(lastId, _notificationId);
                             if (!tempList.Any() && !Items.Any())
                             {
-                                var result1 = await _azureService.GetLatestAsync(lastId);
-                                tempList = result1.Jobs;
+                                var latest = await _azureService.GetLatestAsync(lastId);
+                                tempList = latest.Jobs;
                             }
                         }
 
@@ -375,7 +375,7 @@ namespace TellaTra.Maui.ViewModels
                 return;
 
             var pageName = DeviceInfo.Platform == DevicePlatform.iOS ? "IOSJobDetails" : "AndroidJobDetails";
-            await Shell.Current.GoToAsync($"{pageName}?{"Job"}={SerializeObject(job)}");
+            await Shell.Current.GoToAsync($"{pageName}?Job={SerializeObject(job)}");
         }
 
         List<Job> LoadSavedjobs()

@@ -10,12 +10,12 @@ namespace TellaTra.Maui.ViewModels;
 
 [QueryProperty(nameof(Mode), "Mode")]
 [QueryProperty(nameof(SelectedList), "SelectedList")]
-[QueryProperty(nameof(Grplist), "Grplist")]
+[QueryProperty(nameof(GroupList), "GroupList")]
 public class MultiSelectViewModel : BaseViewModel
 {
     private List<CheckItem> _items;
     private List<CheckItem> _selectedList;
-    private List<CheckItem> _grplist;
+    private List<CheckItem> _groupList;
 
     private readonly AzureService _azureService;
 
@@ -24,7 +24,7 @@ public class MultiSelectViewModel : BaseViewModel
         _azureService = azureService;
         Items = new List<CheckItem>();
         IsBusy = false;
-        _grplist = null;
+        _groupList = null;
         _selectedList = new List<CheckItem>();
         OKCommand = new Command(OnOKCommand);
         ClearCommand = new Command(OnClearCommand);
@@ -37,9 +37,9 @@ public class MultiSelectViewModel : BaseViewModel
         set => _selectedList = CustomJsonSerializer.Deserialize<List<CheckItem>>(Uri.UnescapeDataString(value));
     }
 
-    public string Grplist
+    public string GroupList
     {
-        set => _grplist = CustomJsonSerializer.Deserialize<List<CheckItem>>(Uri.UnescapeDataString(value));
+        set => _groupList = CustomJsonSerializer.Deserialize<List<CheckItem>>(Uri.UnescapeDataString(value));
     }
 
     public MultiSelectMode SelectMode { get; set;  }
@@ -64,8 +64,8 @@ public class MultiSelectViewModel : BaseViewModel
 
                 case MultiSelectMode.Organization:
                     items = await _azureService.GetOrganizationsAsync();
-                    if (_grplist != null && _grplist.Any())
-                        items = items.Where(d => _grplist.Select(s => s.Id).Contains(d.GroupId)).ToList();
+                    if (_groupList != null && _groupList.Any())
+                        items = items.Where(d => _groupList.Select(s => s.Id).Contains(d.GroupId)).ToList();
                     break;
 
                 case MultiSelectMode.JobFamily:
@@ -84,8 +84,7 @@ public class MultiSelectViewModel : BaseViewModel
             IsBusy = false;
             foreach (var item in items)
             {
-                var r = _selectedList.FirstOrDefault(d => d.Id == item.Id);
-                item.IsChecked = r != null;
+                item.IsChecked = _selectedList.FirstOrDefault(d => d.Id == item.Id) != null;
             }
             Items = items;
         }

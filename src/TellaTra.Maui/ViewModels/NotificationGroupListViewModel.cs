@@ -34,10 +34,10 @@ namespace TellaTra.Maui.ViewModels
             {
                 IsBusy = true;
                 var list = await _azureService.GetNotificationsAsync();
-                List<Notification> new_list = null;
+                List<Notification> groups = null;
                 if (list.Count > 0)
                 {
-                    new_list = list
+                    groups = list
                     .Where(d => d != null)
                     .GroupBy(item => new { item.Name })
                     .Select(grp => new Notification
@@ -51,10 +51,8 @@ namespace TellaTra.Maui.ViewModels
                     .OrderByDescending(item => item.SentDate)
                     .ToList();
                 }
-                var new_new_list = new_list ?? new List<Notification>();
-
                 NotificationsList.Clear();
-                foreach (Notification item in new_new_list)
+                foreach (Notification item in groups ?? new List<Notification>())
                     NotificationsList.Add(item);
 
                 IsBusy = false;

@@ -29,7 +29,7 @@ namespace TellaTra.Maui.ViewModels
         private Notification _criterion;
         public string Criterion
         {
-            set => _criterion = TellaTra.Maui.Utils.CustomJsonSerializer.Deserialize<Notification>(Uri.UnescapeDataString(value));
+            set => _criterion = CustomJsonSerializer.Deserialize<Notification>(Uri.UnescapeDataString(value));
         }
 
         public ObservableCollection<Notification> NotificationsList { get; set; }

@@ -18,7 +18,6 @@ public partial class Notifications : BasePage
     protected override void OnAppearing()
     {
         base.OnAppearing();
-		var vm = BindingContext as NotificationsViewModel;
-		vm.OnAppearing();
+		((NotificationsViewModel)BindingContext).OnAppearing();
     }
 }

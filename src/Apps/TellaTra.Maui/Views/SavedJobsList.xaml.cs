@@ -8,8 +8,7 @@ public partial class SavedJobsList : JList
 	public SavedJobsList(JobsViewModel vm) : base(vm)
 	{
 		InitializeComponent();
-		var viewmodel = BindingContext as JobsViewModel;
-		viewmodel.JobListMode = JobListMode.Saved;
+		((JobsViewModel)BindingContext).JobListMode = JobListMode.Saved;
 		Title = AppResources.SavedJobsPageTitle;
     }
 }

@@ -14,7 +14,7 @@ namespace TellaTra.Maui.ViewModels
         private List<CheckItem> _items;
         private CheckItem _selectedItem;
         private string _searchText;
-        private bool _isBusy2;
+        private bool _isLoading;
         private readonly AzureService _azureService;
         private ObservableCollection<CheckItem> _filteredItems;
 
@@ -28,10 +28,10 @@ namespace TellaTra.Maui.ViewModels
             OKCommand = new Command(OnOKCommand);
         }
 
-        public bool IsBusy2
+        public bool IsLoading
         {
-            get => _isBusy2;
-            set => SetProperty(ref _isBusy2, value);
+            get => _isLoading;
+            set => SetProperty(ref _isLoading, value);
         }
 
         public string SearchText
@@ -108,19 +108,19 @@ namespace TellaTra.Maui.ViewModels
         {
             try
             {
-                IsBusy2 = true;
+                IsLoading = true;
 
-                var ul = await _azureService.GetDutyStationsAsync();
-                if (ul.Any())
+                var cities = await _azureService.GetDutyStationsAsync();
+                if (cities.Any())
                 {
                     Items.Clear();
-                    foreach (var i in ul)
+                    foreach (var i in cities)
                     {
                         Items.Add(i);
                     }
                 }
 
-                IsBusy2 = false;
+                IsLoading = false;
             }
             catch
             {
@@ -128,7 +128,7 @@ namespace TellaTra.Maui.ViewModels
             }
             finally
             {
-                IsBusy2 = false;
+                IsLoading = false;
             }
         }
 

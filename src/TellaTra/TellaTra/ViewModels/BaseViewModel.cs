@@ -102,11 +102,11 @@ namespace TellaTra.Maui.ViewModels
             return Application.Current?.MainPage?.DisplayActionSheet(title, cancel, destruction, buttons);
         }
 
-        protected async Task OnNotificationOpened(string cLickedNotificationId)
+        protected async Task OnNotificationOpened(string clickedNotificationId)
         {
-            if (!string.IsNullOrEmpty(cLickedNotificationId))
+            if (!string.IsNullOrEmpty(clickedNotificationId))
             {
-                await Shell.Current.GoToAsync($"NewJobsList?NotificationId={cLickedNotificationId}&Mode={(int)JobListMode.Notification}");
+                await Shell.Current.GoToAsync($"NewJobsList?NotificationId={clickedNotificationId}&Mode={(int)JobListMode.Notification}");
             }
         }
 
@@ -115,15 +115,10 @@ namespace TellaTra.Maui.ViewModels
             string res = "";
 
             IsPurchasing = true;
-            (bool success, string message1, string message2, string message3) = await iab.GetSubscriptionInfoAsync();
+            (bool success, string inApp1M, string inApp3M, string inApp12M) = await iab.GetSubscriptionInfoAsync();
             if (success)
             {
-                string inApp1M = message1;
-                string inApp3M = message2;
-                string inApp12M = message3;
-
-                string result = AppResources.RemoveAdsLabel;
-                string answer = await DisplayActionSheet(result, AppResources.CancelLabel, null, inApp1M, inApp3M, inApp12M, AppResources.RestorePurchasesLabel);
+                string answer = await DisplayActionSheet(AppResources.RemoveAdsLabel, AppResources.CancelLabel, null, inApp1M, inApp3M, inApp12M, AppResources.RestorePurchasesLabel);
 
                 if (string.IsNullOrEmpty(answer) || answer.Equals("Cancel", StringComparison.OrdinalIgnoreCase))
                 {
@@ -179,11 +174,11 @@ namespace TellaTra.Maui.ViewModels
 
         protected void RefreshSavedJob(Job job)
         {
-            var sj = Storage.SavedJobs;
-            job.Index = sj.First(d => d!.Id == job.Id).Index;
-            sj.RemoveAll(d => d!.Id == job.Id);
-            sj.Add(job);
-            Storage.SavedJobs = sj;
+            var savedJobs = Storage.SavedJobs;
+            job.Index = savedJobs.First(d => d!.Id == job.Id).Index;
+            savedJobs.RemoveAll(d => d!.Id == job.Id);
+            savedJobs.Add(job);
+            Storage.SavedJobs = savedJobs;
         }
 
         public async void OnSaveCommand(Job job)
@@ -191,13 +186,13 @@ namespace TellaTra.Maui.ViewModels
             var msg = AppResources.SavedJobPostingLabel;
             int index = 1;
             var notifier = LocalNotificationCenter.Current;
-            var sj = Storage.SavedJobs;
+            var savedJobs = Storage.SavedJobs;
 
             if (job.IsSaved)
             {
                 msg = AppResources.UnSavedJobPostingLabel;
                 index = job.Index;
-                sj.RemoveAll(d => d!.Id == job.Id);
+                savedJobs.RemoveAll(d => d!.Id == job.Id);
                 if (index > 0)
                 {
                     notifier.Cancel(index);
@@ -205,12 +200,12 @@ namespace TellaTra.Maui.ViewModels
             }
             else
             {
-                if (sj.Any())
+                if (savedJobs.Any())
                 {
-                    index = sj.Max(d => d.Index) + 1;
+                    index = savedJobs.Max(d => d.Index) + 1;
                 }
                 job.Index = index;
-                sj.Add(job);
+                savedJobs.Add(job);
 
                 if (job.Deadline.HasValue)
                 {
@@ -221,18 +216,17 @@ namespace TellaTra.Maui.ViewModels
                     }
                     if (notify)
                     {
-                        var te = new TimeSpan(9, 0, 0);
-                        DateTime notifyTime = job.Deadline.Value.Date.AddDays(-1).Add(te);
+                        DateTime notifyTime = job.Deadline.Value.Date.AddDays(-1).Add(new TimeSpan(9, 0, 0));
 
-                        if (notifyTime > System.DateTime.Now)
+                        if (notifyTime > DateTime.Now)
                         {
                             msg += $" {AppResources.JobReminderLabel}({notifyTime.ToString("F", new CultureInfo(AppResources.DateCultureInfo))})";
 
-                            var cc = Colors.LightBlue;
-                            if (global::TellaTra.Maui.App.Current != null)
+                            var color = Colors.LightBlue;
+                            if (Application.Current != null)
                             {
-                                if (global::TellaTra.Maui.App.Current.Resources.TryGetValue("Primary", out var s))
-                                    cc = (Color)s;
+                                if (Application.Current.Resources.TryGetValue("Primary", out var s))
+                                    color = (Color)s;
                             }
 
                             var request = new NotificationRequest
@@ -250,7 +244,7 @@ namespace TellaTra.Maui.ViewModels
                                     IconSmallName = new(
                                         ResourceName: "appicon",
                                         ResourceType: "mipmap"),
-                                    Color = new(cc.ToInt())
+                                    Color = new(color.ToInt())
                                 }
                             };
 
@@ -260,7 +254,7 @@ namespace TellaTra.Maui.ViewModels
                 }
             }
 
-            Storage.SavedJobs = sj;
+            Storage.SavedJobs = savedJobs;
 
             OnJobSaved?.Invoke(new object(), EventArgs.Empty);
             await DisplayAlert(AppResources.SaveLabel, msg, AppResources.OKLabel);

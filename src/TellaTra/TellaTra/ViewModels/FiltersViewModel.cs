@@ -81,7 +81,7 @@ namespace TellaTra.Maui.ViewModels
 
             SelectedItem = null;
 
-            if (JMode == JobListMode.Criteria)
+            if (JobListMode == JobListMode.Criteria)
             {
                 OnEditCommand(searchParams);
             }
@@ -124,7 +124,7 @@ namespace TellaTra.Maui.ViewModels
         {
             long searchId = 1;
 
-            switch (JMode)
+            switch (JobListMode)
             {
                 case JobListMode.Criteria:
                     {
@@ -151,13 +151,12 @@ namespace TellaTra.Maui.ViewModels
 
         async void OnDeleteCommand(SearchParams searchParams)
         {
-            bool answer;
-            string msg = JMode == JobListMode.Filter ? AppResources.FilterPageTitle : AppResources.NotificationCriteriaPageTitle;
-            answer = await DisplayConfirm(msg, AppResources.DeleteLabel + " " + msg + "?", AppResources.OKLabel, AppResources.CancelLabel);
+            string msg = JobListMode == JobListMode.Filter ? AppResources.FilterPageTitle : AppResources.NotificationCriteriaPageTitle;
+            bool answer = await DisplayConfirm(msg, AppResources.DeleteLabel + " " + msg + "?", AppResources.OKLabel, AppResources.CancelLabel);
 
             if (!answer) return;
 
-            switch (JMode)
+            switch (JobListMode)
             {
                 case JobListMode.Criteria:
                     {
@@ -168,9 +167,9 @@ namespace TellaTra.Maui.ViewModels
 
                 case JobListMode.Filter:
                     {
-                        var ss = Storage.FilterCriteria;
-                        ss?.RemoveAll(d => searchParams != null && d.ID == searchParams.ID);
-                        Storage.FilterCriteria = ss;
+                        var filters = Storage.FilterCriteria;
+                        filters?.RemoveAll(d => searchParams != null && d.ID == searchParams.ID);
+                        Storage.FilterCriteria = filters;
                     } break;
             }
 
@@ -179,7 +178,7 @@ namespace TellaTra.Maui.ViewModels
 
         async void OnEditCommand(SearchParams searchParams)
         {
-            switch (JMode)
+            switch (JobListMode)
             {
                 case JobListMode.Criteria:
                     {
@@ -222,7 +221,7 @@ namespace TellaTra.Maui.ViewModels
 
                 List<SearchParams> sp = null;
 
-                switch (JMode)
+                switch (JobListMode)
                 {
                     case JobListMode.Criteria:
                         sp = Storage.Criteria;
@@ -263,12 +262,12 @@ namespace TellaTra.Maui.ViewModels
             set
             {
                 if (string.IsNullOrEmpty(value)) return;
-                JMode = (JobListMode)Enum.Parse(typeof(JobListMode), Uri.UnescapeDataString(value));
-                NoFilters = JMode == JobListMode.Filter ? AppResources.NoFilters : AppResources.NotificationCriteriaMsg2;
-                Title = JMode == JobListMode.Filter ? AppResources.FilterPageTitle : AppResources.NotificationCriteriaPageTitle;
+                JobListMode = (JobListMode)Enum.Parse(typeof(JobListMode), Uri.UnescapeDataString(value));
+                NoFilters = JobListMode == JobListMode.Filter ? AppResources.NoFilters : AppResources.NotificationCriteriaMsg2;
+                Title = JobListMode == JobListMode.Filter ? AppResources.FilterPageTitle : AppResources.NotificationCriteriaPageTitle;
             }
         }
 
-        JobListMode JMode { get; set; }
+        JobListMode JobListMode { get; set; }
     }
 }

@@ -141,7 +141,7 @@ namespace TellaTra.Maui.ViewModels
             };
             var route = $"MultiSelect?Mode={selectMode}&SelectedList={SerializeObject(selected ?? new List<CheckItem>())}";
             if (selectMode == MultiSelectMode.Organization)
-                route += $"&Grplist={SerializeObject(_searchParams.OrganizationType ?? new List<CheckItem>())}";
+                route += $"&GroupList={SerializeObject(_searchParams.OrganizationType ?? new List<CheckItem>())}";
             await Shell.Current.GoToAsync(route);
         }
 
