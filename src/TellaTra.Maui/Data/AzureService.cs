@@ -41,7 +41,7 @@ namespace TellaTra.Maui.Data
                 var serverId = await Storage.GetServerId();
                 if (String.IsNullOrEmpty(serverId))
                 {
-                    serverId = await GetSeverIdAsync();
+                    serverId = await GetServerIdAsync();
                     if (String.IsNullOrEmpty(serverId))
                         return;
                 }
@@ -76,7 +76,7 @@ namespace TellaTra.Maui.Data
             }
         }
 
-        private async Task<string> GetSeverIdAsync(bool reset = false)
+        private async Task<string> GetServerIdAsync(bool reset = false)
         {
             try
             {
@@ -152,7 +152,7 @@ namespace TellaTra.Maui.Data
             await UpdateServerDetailsAsync(0);
             serverId = await Storage.GetServerId();
             if (String.IsNullOrEmpty(serverId))
-                serverId = await GetSeverIdAsync();
+                serverId = await GetServerIdAsync();
             return serverId;
         }
 
@@ -700,7 +700,7 @@ namespace TellaTra.Maui.Data
         {
             var serverId = await Storage.GetServerId();
             if (String.IsNullOrEmpty(serverId))
-                serverId = await GetSeverIdAsync();
+                serverId = await GetServerIdAsync();
             if (String.IsNullOrEmpty(serverId))
                 return false;
 
@@ -747,7 +747,7 @@ namespace TellaTra.Maui.Data
                 if (!reset && memcache != null && memcache.Any()) return memcache;
                 var serverId = await Storage.GetServerId();
                 if (String.IsNullOrEmpty(serverId))
-                    serverId = await GetSeverIdAsync();
+                    serverId = await GetServerIdAsync();
                 var dic = new Dictionary<string, string>
                 {
                     {"userid", serverId}
