@@ -114,6 +114,8 @@ public class AdmobBannerHandler : ViewHandler<AdmobBanner, AdView>
                 },
                 AdFailedToLoadAction = p0 =>
                 {
+                    if (VirtualView == null)
+                        return;
                     VirtualView.IsLoading = false;
                     VirtualView.IsAdLoaded = false;
                     adView = null;
@@ -122,9 +124,9 @@ public class AdmobBannerHandler : ViewHandler<AdmobBanner, AdView>
             };
             AdSize adSize = GetAdSize();
 
-            if (adSize != null && adView.AdSize == null)
+            if (adSize != null)
             {
-                adView.AdSize = adSize;
+                adView.AdSize ??= adSize;
 
                 var adRequest = new AdRequest.Builder().Build();
                 adView.LoadAd(adRequest);

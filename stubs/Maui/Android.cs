@@ -131,8 +131,17 @@ namespace Android.Gms.Ads
 
         public AdSize AdSize { get; set; }
 
+        /// <summary>Whether AdMob has no ad to give; the host may set it.</summary>
+        public static bool NoFill { get; set; }
+
         public void LoadAd(AdRequest request)
         {
+            if (NoFill)
+            {
+                AdListener?.OnAdFailedToLoad(new LoadAdError { Code = 3 });
+                return;
+            }
+
             Phone.Print($"AdMob shows a {AdSize.Width}x{AdSize.Height} ad ({AdUnitId})");
             AdListener?.OnAdLoaded();
         }
