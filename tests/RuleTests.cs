@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Plugin.InAppBilling;
 using TellaTra.Maui.Services;
@@ -47,6 +48,16 @@ public class RuleTests : AppTest
         await Azure.SetCriteriaAsync(byType, true);
         await Azure.SetCriteriaAsync(unnamed, true);
         Assert.DoesNotContain(Storage.Criteria, c => c.ID == byType.ID || c.ID == unnamed.ID);
+
+        var cachedLevels = Storage.Levels;
+        Storage.Levels = null;
+        await using var levelsDown = WebApplication.Create(new[] { "--urls", "http://127.0.0.1:0" });
+        levelsDown.MapGet("/User/GetCriteria", () => new[] { new { id = 7, name = "P-4 anywhere", joblevel = "[\"4\"]" } });
+        await levelsDown.StartAsync();
+        Keys.AzureUrl = levelsDown.Urls.First() + "/";
+        await Azure.GetCriteriaAsync();
+        Assert.Equal("P-4 anywhere", Assert.Single(Storage.Criteria).Name);
+        Storage.Levels = cachedLevels;
     }
 
     [Fact]

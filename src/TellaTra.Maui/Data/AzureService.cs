@@ -351,13 +351,13 @@ namespace TellaTra.Maui.Data
                                 var types = await GetOrganizationTypesAsync();
                                 items = items.Select(d => d.Replace("C", "")).ToList();
                                 item.OrganizationType =
-                                    types.Where(d => items.Contains(d.Id)).ToList();
+                                    types?.Where(d => items.Contains(d.Id)).ToList();
                             }
                             else
                             {
                                 var types = await GetOrganizationsAsync();
                                 item.Organization =
-                                    types.Where(d => items.Contains(d.Id)).ToList();
+                                    types?.Where(d => items.Contains(d.Id)).ToList();
                             }
                         }
                     }
@@ -368,7 +368,7 @@ namespace TellaTra.Maui.Data
                         if (items.Any())
                         {
                             var types = await GetJobLevelsAsync();
-                            item.JobLevel = types.Where(d => items.Contains(d.Id)).ToList();
+                            item.JobLevel = types?.Where(d => items.Contains(d.Id)).ToList();
                         }
                     }
 
@@ -378,7 +378,7 @@ namespace TellaTra.Maui.Data
                         if (items.Any())
                         {
                             var types = await GetJobFamiliesAsync();
-                            item.JobFamily = types.Where(d => items.Contains(d.Id)).ToList();
+                            item.JobFamily = types?.Where(d => items.Contains(d.Id)).ToList();
                         }
                     }
 
@@ -388,14 +388,14 @@ namespace TellaTra.Maui.Data
                         if (items.Any())
                         {
                             var types = await GetRecruitmentTypesAsync();
-                            item.RecruitmentType = types.Where(d => items.Contains(d.Id)).ToList();
+                            item.RecruitmentType = types?.Where(d => items.Contains(d.Id)).ToList();
                         }
                     }
 
                     if (!string.IsNullOrEmpty(criteria.Dutystation))
                     {
                         var ds = await GetDutyStationsAsync();
-                        var duty = ds.FirstOrDefault(d => d.Id == criteria.Dutystation);
+                        var duty = ds?.FirstOrDefault(d => d.Id == criteria.Dutystation);
                         if (duty != null)
                             item.DutyStation = duty;
                     }
