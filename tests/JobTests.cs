@@ -1,5 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui;
+using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Devices;
 using Microsoft.Maui.Handlers;
 using OneSignalSDK.DotNet;
@@ -80,8 +81,13 @@ public class JobTests : AppTest
         Assert.Contains("Browser opens https://careers.example.org/jobs/30", printed);
         Assert.Contains("Browser opens https://www.example.org/vacancy-notice", printed);
 
+        await Tap(() => Application.Current.RequestedTheme = AppTheme.Dark);
+        Assert.Contains("color:#FFFFFF;", ((HtmlWebViewSource)vm.HtmlSource).Html);
         await Tap(() => Shell.Current.GoToAsync("../"));
         await Tap(() => list.SelectedItem = list.Items.First(j => j.Id == "45"));
+        var closed = vm.HtmlSource;
+        await Tap(() => Application.Current.RequestedTheme = AppTheme.Light);
+        Assert.Same(closed, vm.HtmlSource);
         vm = ViewModel<JobDetailsViewModel>();
         Assert.True(vm.Showheader);
         Assert.Equal(Text("ViewjobDetailsLabel"), vm.ButtonText);
@@ -387,7 +393,12 @@ public class JobTests : AppTest
         await Storage.SetIsRestored(false);
         var banner = new AdmobBanner();
         var handler = App.MauiApp.Services.GetRequiredService<IMauiHandlersFactory>().GetHandler(typeof(AdmobBanner));
+        Android.Gms.Ads.AdView.NoFill = true;
         await Tap(() => handler.SetVirtualView(banner));
+        Android.Gms.Ads.AdView.NoFill = false;
+        Assert.False(banner.IsAdLoaded || banner.IsVisible);
+        await Tap(() => Storage.SetIsRestored(true));
+        await Tap(() => Storage.SetIsRestored(false));
         Assert.True(banner.IsAdLoaded);
         Assert.True(banner.IsVisible && banner.HeightRequest >= 50);
         Assert.True(vm.ShowAds);
@@ -396,7 +407,14 @@ public class JobTests : AppTest
         Assert.False(banner.IsVisible);
         Assert.False(vm.ShowAds);
         await Storage.SetIsRestored(false);
+
+        var closed = Unheld();
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
+        Assert.False(closed.IsAlive);
     }
+
+    WeakReference Unheld() => new(App.MauiApp.Services.GetRequiredService<JobsViewModel>());
 
     [Fact]
     public async Task Review_IsRequestedWhenLeavingJobDetailsAfterEnoughViews()

@@ -31,9 +31,10 @@ public class JobDetailsViewModel : BaseViewModel
         SaveCommand = new Command(OnSaveCommand, CanExecuteAndroidCommands);
         ShareCommand = new Command(OnShareCommand, CanExecuteAndroidCommands);
         TranslateCommand = new Command(OnTranslateCommand, CanTranslate);
-        if (Application.Current != null) Application.Current.RequestedThemeChanged += (s, a) =>
-             MainThread.BeginInvokeOnMainThread(OnRequestedThemeChanged);
     }
+
+    private void OnRequestedThemeChanged(object s, AppThemeChangedEventArgs a) =>
+        MainThread.BeginInvokeOnMainThread(OnRequestedThemeChanged);
 
     private async void OnRequestedThemeChanged() { await LoadJobDetails(); }
 
@@ -469,11 +470,13 @@ public class JobDetailsViewModel : BaseViewModel
 
     public async void OnAppearing()
     {
+        if (Application.Current != null) Application.Current.RequestedThemeChanged += OnRequestedThemeChanged;
         await LoadJobDetails();
     }
 
     public async void OnDisappearing()
     {
+        if (Application.Current != null) Application.Current.RequestedThemeChanged -= OnRequestedThemeChanged;
         if (Storage.CanShowReview == false)
         {
             return;

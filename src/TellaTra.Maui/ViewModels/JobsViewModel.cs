@@ -50,7 +50,13 @@ namespace TellaTra.Maui.ViewModels
             ItemTapped = new Command<Job>(OnItemSelected);
             FilterCommand = new Command(OnFilterCommand);
             TranslateCommand = new Command(OnTranslateCommand, CanTranslate);
-            OnJobSaved += JobsViewModel_OnJobSaved;
+            var viewModel = new WeakReference<JobsViewModel>(this);
+            EventHandler onJobSaved = null;
+            OnJobSaved += onJobSaved = (sender, args) =>
+            {
+                if (viewModel.TryGetTarget(out var target)) target.JobsViewModel_OnJobSaved(sender, args);
+                else OnJobSaved -= onJobSaved;
+            };
             SortCommand = new Command(OnSortCommand);
             InstantiateSortDialog();
             ProcessIcons();

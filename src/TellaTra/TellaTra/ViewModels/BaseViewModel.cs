@@ -34,9 +34,12 @@ namespace TellaTra.Maui.ViewModels
             OKCommand = new Command(OnOKCommand);
             ShowAds = Storage.ShouldShowAds;
 
-            Storage.OnShowAdChanged += (object o, EventArgs args) =>
+            var viewModel = new WeakReference<BaseViewModel>(this);
+            EventHandler onShowAdChanged = null;
+            Storage.OnShowAdChanged += onShowAdChanged = (object o, EventArgs args) =>
             {
-                ShowAds = Storage.ShouldShowAds;
+                if (viewModel.TryGetTarget(out var target)) target.ShowAds = Storage.ShouldShowAds;
+                else Storage.OnShowAdChanged -= onShowAdChanged;
             };
         }
 
